@@ -179,6 +179,16 @@ namespace Zsql
 							passToExec = false;
 							break;
 
+						case "zgl":
+							options.SqlCase = OptionSqlCase.Lower;
+							passToExec = false;
+							break;
+
+						case "zpa":
+							options.PackagePassword = OptionPackagePassword.Auto;
+							passToExec = false;
+							break;
+
 						case "zpb":
 							options.PackagePassword = OptionPackagePassword.Blank;
 							passToExec = false;
