@@ -40,9 +40,9 @@ namespace Zsql
 					{
 						throw new Exception(place + "missing package name");
 					}
-					writer.WriteLine(Generated("exec sp_addlogin", options) + " '" + name + "', '" +
-						PackagePassword(name, options) + "'");
-					writer.WriteLine(Generated("exec sp_grantdbaccess", options) + " '" + name + "'");
+					writer.WriteLine(Generated("exec sp_addlogin", options) + " '" + name.Replace("'", "''") + "', '" +
+						PackagePassword(name, options).Replace("'", "''") + "'");
+					writer.WriteLine(Generated("exec sp_grantdbaccess", options) + " '" + name.Replace("'", "''") + "'");
 					writer.WriteLine(Generated("go", options));
 				}
 			}
