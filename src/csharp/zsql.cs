@@ -98,7 +98,7 @@ namespace Zsql
 						zOption	= args[i].Substring(1, args[i].Length - 1);
 					}
 
-					string j;
+					string extension;
 					switch (zOption)
 					{
 						case "?":
@@ -112,34 +112,34 @@ namespace Zsql
 						case "i":
 							if (i + 1 < args.Length)
 							{
-								int k;
+								int dot;
 
-								j = "";
+								extension = "";
 	
 								i++;
 								input = args[i];
 
-								k = input.LastIndexOf('.');
-								if (k != 0)
+								dot = input.LastIndexOf('.');
+								if (dot != 0)
 								{
-									if (k < 0)
+									if (dot < 0)
 									{
 										input = input + '.';
-										k = input.Length - 1;
+										dot = input.Length - 1;
 									}
 
-									if (k < input.Length - 1)
+									if (dot < input.Length - 1)
 									{
-										j = input.Substring(k + 1, input.Length - k - 1);
+										extension = input.Substring(dot + 1, input.Length - dot - 1);
 									}
 
-									if (j.ToLower() == "sql")
+									if (extension.ToLower() == "sql")
 									{
 										Console.WriteLine("zsql: Execute SQL file without compilation");
 										doCompile = false;
 									}
 
-									output = input.Substring(0, k+1) + "sql";
+									output = input.Substring(0, dot+1) + "sql";
 								}
 								else
 								{
