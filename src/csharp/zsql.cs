@@ -72,7 +72,7 @@ namespace Zsql
 			bool stop = false;
 			bool doCompile = true;
 			bool doExec = true;
-			int args_Count = 0;
+			int argumentCount = 0;
 
 			input = null;
 			output = null;
@@ -222,8 +222,8 @@ namespace Zsql
 							if (i + 1 < args.Length)
 							{
 								i++;
-								args_Count++;
-								options.Arguments.Add("_" + args_Count.ToString(),
+								argumentCount++;
+								options.Arguments.Add("_" + argumentCount.ToString(),
 									args[i].Trim());
 							}
 							else
@@ -248,7 +248,7 @@ namespace Zsql
 
 			if (doCompile)
 			{
-				options.Arguments.Add("_0", args_Count.ToString());
+				options.Arguments.Add("_0", argumentCount.ToString());
 			}
 
 			if (!doCompile)
