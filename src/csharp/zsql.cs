@@ -266,7 +266,7 @@ namespace Zsql
 
 		protected static bool Compile(string input, string output, Options options)
 		{
-			bool err = false;
+			bool compiled = false;
 
 			string currentDir = Directory.GetCurrentDirectory();
 
@@ -275,7 +275,7 @@ namespace Zsql
 				Engine.Compile(
 					input, new StreamReader(input), new StreamWriter(output),
 					options);
-				err = true;
+				compiled = true;
 			}
 			catch (Exception e)
 			{
@@ -284,7 +284,7 @@ namespace Zsql
 
 			Directory.SetCurrentDirectory(currentDir);
 
-			return err;
+			return compiled;
 		}
 
 		protected static void Exec(string exec)
