@@ -40,9 +40,9 @@ namespace Zsql
 					{
 						throw new Exception(place + "missing package name");
 					}
-					writer.WriteLine(Generated("exec sp_addlogin", options) + " '" + name.Replace("'", "''") + "', '" +
-						PackagePassword(name, options).Replace("'", "''") + "'");
-					writer.WriteLine(Generated("exec sp_grantdbaccess", options) + " '" + name.Replace("'", "''") + "'");
+					writer.WriteLine(Generated("exec sp_addlogin", options) + " " + Literal(name) + ", " +
+						Literal(PackagePassword(name, options)));
+					writer.WriteLine(Generated("exec sp_grantdbaccess", options) + " " + Literal(name));
 					writer.WriteLine(Generated("go", options));
 				}
 			}
@@ -56,6 +56,11 @@ namespace Zsql
 		protected static string Generated(string sql, Options options)
 		{
 			return (options.SqlCase == OptionSqlCase.Upper) ? sql.ToUpper() : sql;
+		}
+
+		protected static string Literal(string value)
+		{
+			return "'" + value.Replace("'", "''") + "'";
 		}
 
 		protected static string ReplaceArguments(string place, string line, Options options)
